@@ -1,5 +1,5 @@
 #!/bin/sh
-# Stand-in for the readers and cards: pcscd with a vpcd virtual reader a name, VirtualCards as the cards.
+# Stand-in for the readers and cards: pcscd with one vpcd virtual reader per name, VirtualCards as the cards.
 set -e
 cd "$(dirname "$0")"
 dir=${TMPDIR:-/tmp}/telsalia-readers
