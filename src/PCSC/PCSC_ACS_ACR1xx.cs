@@ -115,7 +115,7 @@ namespace TELSALIA.PCSC
 			{
 				// WinSCard errors return the PC/SC status code itself, so callers can tell card
 				// removal apart from the generic -1.
-				ret = (int)ex.Status;
+				ret = ex.Status;
 				data = null;
 				
 				
